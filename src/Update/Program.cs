@@ -11,7 +11,8 @@ namespace Update
     {
         static async Task Main()
         {
-            string downloadUrl = "https://updates.example/app/updateApp.zip";
+            string updateUrl = Environment.GetEnvironmentVariable("UPDATE_URL") ?? "https://updates.example/app/";
+            string downloadUrl = updateUrl + "updateApp.zip";
             string tempFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update");
             string targetFolderPath = AppDomain.CurrentDomain.BaseDirectory;
             string zipFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updateApp.zip");
@@ -43,7 +44,7 @@ namespace Update
                     File.Delete(zipFilePath);
                 }
                 
-                string versionUrl = "https://updates.example/app/version.txt";
+                string versionUrl = updateUrl + "version.txt";
                 string newVersion = ""; 
 
                 using (WebClient client = new WebClient())
