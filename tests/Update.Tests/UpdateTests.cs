@@ -7,13 +7,6 @@ using Xunit;
 
 public class UpdateTests
 {
-    static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -40,14 +33,14 @@ public class UpdateTests
     [Fact]
     public void UpdateInstallsPackageSavesVersionAndStartsBradaro()
     {
-        string package = NewFolder();
+        string package = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(package, "data"));
         File.WriteAllText(Path.Combine(package, "readme.txt"), "new");
         File.WriteAllText(Path.Combine(package, "data", "level.txt"), "level");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Bradaro.exe"), Path.Combine(package, "Bradaro.exe"));
-        string zipFilePath = Path.Combine(NewFolder(), "updateApp.zip");
+        string zipFilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "updateApp.zip");
         ZipFile.CreateFromDirectory(package, zipFilePath);
-        string app = NewFolder();
+        string app = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(app, "readme.txt"), "old");
         File.WriteAllText(Path.Combine(app, "version.txt"), "1.0");
 
@@ -81,7 +74,7 @@ public class UpdateTests
     [Fact]
     public void UnreachableServerReportsErrorAndWaitsForKey()
     {
-        string app = NewFolder();
+        string app = Directory.CreateTempSubdirectory().FullName;
         string output = RunUpdate(app, "http://127.0.0.1:" + FreePort() + "/app/");
 
         Assert.Contains("Error: ", output);
