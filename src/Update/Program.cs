@@ -32,7 +32,7 @@ namespace Update
                     await client.DownloadFileTaskAsync(new System.Uri(downloadUrl), zipFilePath);
                 }
 
-                ZipFile.ExtractToDirectory(zipFilePath, tempFolderPath);
+                ZipFile.ExtractToDirectory(zipFilePath, tempFolderPath, true);
 
                 CopyFilesRecursively(new DirectoryInfo(tempFolderPath), new DirectoryInfo(targetFolderPath));
 

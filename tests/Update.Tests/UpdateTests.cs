@@ -43,6 +43,7 @@ public class UpdateTests
         string app = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(app, "readme.txt"), "old");
         File.WriteAllText(Path.Combine(app, "version.txt"), "1.0");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(app, "update")).FullName, "readme.txt"), "left");
 
         string updateUrl = "http://127.0.0.1:" + FreePort() + "/app/";
         HttpListener server = new HttpListener();
