@@ -29,7 +29,7 @@ namespace Update
                 Console.WriteLine("Loading..."); 
                 using (WebClient client = new WebClient()) 
                 {
-                    await client.DownloadFileTaskAsync(new System.Uri(downloadUrl), zipFilePath);
+                    await client.DownloadFileTaskAsync(new Uri(downloadUrl), zipFilePath);
                 }
 
                 ZipFile.ExtractToDirectory(zipFilePath, tempFolderPath, true);
